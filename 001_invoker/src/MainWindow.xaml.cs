@@ -79,7 +79,7 @@ namespace invoker {
                 StartInfo = {
                     FileName = "cmd.exe",
                     Verb = "runas",
-                    Arguments = "/c Powershell.exe -EncodedCommand " + encodedCommand,
+                    Arguments = "/c Powershell.exe -EncodedCommand " + encodedCommand + " 2>&1",
                     RedirectStandardOutput = true,
                     UseShellExecute = false,
                     CreateNoWindow = true
@@ -88,7 +88,8 @@ namespace invoker {
 
             p.Start();
 
-            // Read all output before closing, so the caller can inspect the full text.
+            // Read all output before closing, so the caller can inspect the full text; cmd's 2>&1
+            // merges errors into it, such as Get-NetFirewallRule's NotFound for a missing rule.
             string result = p.StandardOutput.ReadToEnd();
 
             p.Close();
