@@ -34,6 +34,11 @@ namespace invoker {
         }
 
         private void OpenPort(string displayName, string programPath) {
+            // Without a program path the rule would allow all inbound TCP, so none is made.
+            if (string.IsNullOrEmpty(programPath)) {
+                return;
+            }
+
             var isPortRuleDefined = ExistInFirewall(displayName);
 
             if (isPortRuleDefined) {
