@@ -17,7 +17,7 @@ namespace machset {
             bool isRunning = false;
             int machsetCount = 0;
             foreach (var p in Process.GetProcesses()) {
-                if (p.ProcessName.Contains("machset") || p.ProcessName.Contains("조각기설정")) {
+                if (p.ProcessName == "machset" || p.ProcessName == "조각기설정") {
                     if (!p.ProcessName.Contains("vshost")) {
                         machsetCount++;
                         if (machsetCount >= 2) {

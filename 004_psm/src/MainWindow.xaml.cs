@@ -249,9 +249,9 @@ namespace psm
             int count = 0;
             foreach (var process in Process.GetProcesses())
             {
-                // Matches by substring, so any process whose name contains "psm" counts; the count
-                // includes this process itself, hence two means a duplicate.
-                if (process.ProcessName.Contains("psm") && !process.ProcessName.Contains("vshost"))
+                // Matches the name "psm" exactly; the count includes this process itself, hence two
+                // means a duplicate.
+                if (process.ProcessName == "psm" && !process.ProcessName.Contains("vshost"))
                 {
                     count++;
                     if (count >= 2)
