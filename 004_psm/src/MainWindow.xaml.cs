@@ -67,8 +67,16 @@ namespace psm
 
             // Kept as a name because the restart check in the worker matches by name, so a
             // relaunched control program with a new id still counts as running.
-            Process process = Process.GetProcessById(_laserControlProcessID);
-            _laserControlProcessName = process.ProcessName;
+            // If it has already exited the name stays null, nothing counts as running, and the
+            // worker restarts it while the editor runs.
+            try
+            {
+                Process process = Process.GetProcessById(_laserControlProcessID);
+                _laserControlProcessName = process.ProcessName;
+            }
+            catch (Exception)
+            {
+            }
 
             _worker = new BackgroundWorker();
             _worker.WorkerSupportsCancellation = true;
