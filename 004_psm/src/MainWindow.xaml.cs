@@ -223,10 +223,9 @@ namespace psm
                         //다시 Controller 프로그램이 돌아가는지 체크.
                         if (IsLaserControlProgramRunning())
                         {
-                            // Kills by the original id, which can throw if that process exited
-                            // during the 2 s wait.
-                            Process process =  Process.GetProcessById(_laserControlProcessID);
-                            if (process != null)
+                            // Kills by name, as the check above counts, so a control program
+                            // relaunched under a new id is stopped too.
+                            foreach (Process process in Process.GetProcessesByName(_laserControlProcessName))
                                 process.Kill();
                         }
                     }
