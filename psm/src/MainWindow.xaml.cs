@@ -191,7 +191,7 @@ namespace psm
             try
             {
                 Process[] processes = Process.GetProcessesByName(_laserControlProcessName);
-                isRunning = processes != null && processes.Length > 0 ? true : false;
+                isRunning = processes != null && processes.Length > 0;
             }
             catch (Exception e)
             {
@@ -206,11 +206,8 @@ namespace psm
         {
             while (!_worker.CancellationPending)
             {
-                bool isEditorRunning = false;
-                bool isControlProgramRunning = false;
-
-                isEditorRunning = IsEditorRunning();
-                isControlProgramRunning = IsLaserControlProgramRunning();
+                bool isEditorRunning = IsEditorRunning();
+                bool isControlProgramRunning = IsLaserControlProgramRunning();
 
                 //에디터가 종료되면, Controller 프로그램 종료.
                 if (!isEditorRunning)
