@@ -165,7 +165,7 @@ namespace psm
                 Thread.Sleep(10); //for delay
                 sp.Close();
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
         }
@@ -179,7 +179,7 @@ namespace psm
                 Process process = Process.GetProcessById(_editorProcessID);
                 return process != null;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
@@ -193,7 +193,7 @@ namespace psm
                 Process[] processes = Process.GetProcessesByName(_laserControlProcessName);
                 isRunning = processes != null && processes.Length > 0;
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }
